@@ -76,8 +76,8 @@ namespace MessengerContentRecovery
 							Stream archivoId2 = new FileStream(archivo, FileMode.Open, FileAccess.Read);
 							// The subfolder name is the object type. Decrypt matches it against
 							// the known type names.
-							string tipoObj = directorio.Substring(directorio.LastIndexOf("\\") + 1);
-							string nombOrigin = archivo.Substring(archivo.LastIndexOf("\\") + 1);
+							string tipoObj = Path.GetFileName(directorio);
+							string nombOrigin = Path.GetFileName(archivo);
 							// The catalogue refers to the companion .dt2 file. Replace changes
 							// every "id2" in the name, not only the extension.
 							nombOrigin = nombOrigin.Replace("id2", "dt2");
