@@ -44,11 +44,11 @@ namespace MessengerContentRecovery.Tests
 		/// Writes texto as UTF-16, encrypted with AES-128-CBC under the key that CryptDeriveKey gives
 		/// for the SHA-1 of the PUID: the first 16 bytes of the SHA-1 of that hash XORed into 64 bytes of 0x36.
 		/// </summary>
-		private void Guardar(string tipo, string archivo, string texto, string puid = Puid)
+		private void Guardar(string tipo, string archivo, string texto)
 		{
 			string carpeta = Path.Combine(datos, "Microsoft", "Messenger", mail, "ObjectStore", tipo);
 			Directory.CreateDirectory(carpeta);
-			byte[] hash = new SHA1Managed().ComputeHash(Encoding.Unicode.GetBytes(puid));
+			byte[] hash = new SHA1Managed().ComputeHash(Encoding.Unicode.GetBytes(Puid));
 			byte[] buffer = new byte[64];
 			for (int i = 0; i < buffer.Length; i++)
 				buffer[i] = (byte)(0x36 ^ (i < hash.Length ? hash[i] : 0));
