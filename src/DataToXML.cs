@@ -52,6 +52,7 @@ namespace MessengerContentRecovery
 
 		public DataToXML(string correo, string passportid)
 		{
+			Stream archivoId2 = null;
 			try
 			{
 				mail = correo;
@@ -73,7 +74,7 @@ namespace MessengerContentRecovery
 					{
 						foreach (string archivo in Directory.GetFiles(directorio, "*.id2"))
 						{
-							Stream archivoId2 = new FileStream(archivo, FileMode.Open, FileAccess.Read);
+							archivoId2 = new FileStream(archivo, FileMode.Open, FileAccess.Read);
 							// The subfolder name is the object type. Decrypt matches it against
 							// the known type names.
 							string tipoObj = Path.GetFileName(directorio);
@@ -108,6 +109,8 @@ namespace MessengerContentRecovery
 			}
 			catch (Exception ex1)
 			{
+				if (archivoId2 != null)
+					archivoId2.Close();
 				MessageBox.Show("Error");
 				error(ex1.Message, ex1.Source, ex1.StackTrace);
 			}
@@ -172,7 +175,8 @@ namespace MessengerContentRecovery
 			// no '<', or it comes before the space, the length is negative and Substring throws.
 			string textoAMostrar = data.Substring(data.IndexOf(" ") + 1, data.IndexOf("<") - data.IndexOf(" ") - 2);
 
-			if (tObj == "Backgrounds" || tObj == "UserTile")
+			// Backgrounds, UserTile and any type not handled below take the common attributes.
+			if (tObj != "CustomEmoticons" && tObj != "DeluxeDisplayPictures" && tObj != "DynamicBackgrounds" && tObj != "Winks3")
 			{
 				xmlelem2 = datos.CreateElement("", tObj, "");
 

@@ -91,6 +91,7 @@ namespace MessengerContentRecovery.Tests
 			Guardar("Backgrounds", "bg2.id2", "2\tBeach\t<bg/>");
 			Guardar("CustomEmoticons", "emo.id2", "3\tSmile\t<emo/>\tKey : - )");
 			Guardar("Winks3", "wink.id2", "4\tWave\t<obj stamp=\"1234\" />");
+			Guardar("Winks", "otro.id2", "5\tHello\t<w/>");
 
 			Assert.Empty(Ejecutar());
 
@@ -104,7 +105,7 @@ namespace MessengerContentRecovery.Tests
 				ids.Add(objeto.GetAttribute("id"));
 			}
 			Assert.Equal("Objetos", catalogo.DocumentElement.Name);
-			Assert.Equal(new[] { "1", "2", "3", "4" }, ids);
+			Assert.Equal(new[] { "1", "2", "3", "4", "5" }, ids);
 			Assert.Equal("Backgrounds", porArchivo["bg1.dt2"].Name);
 			Assert.Equal("Sunset", porArchivo["bg1.dt2"].GetAttribute("nombre"));
 			Assert.Equal("Beach", porArchivo["bg2.dt2"].GetAttribute("nombre"));
@@ -114,6 +115,8 @@ namespace MessengerContentRecovery.Tests
 			Assert.Equal("Winks3", porArchivo["wink.dt2"].Name);
 			Assert.Equal("Wave", porArchivo["wink.dt2"].GetAttribute("nombre"));
 			Assert.Equal("1234", porArchivo["wink.dt2"].GetAttribute("stamp"));
+			Assert.Equal("Winks", porArchivo["otro.dt2"].Name);
+			Assert.Equal("Hello", porArchivo["otro.dt2"].GetAttribute("nombre"));
 		}
 
 		[Fact]
