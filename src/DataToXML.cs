@@ -45,9 +45,9 @@ namespace MessengerContentRecovery
 		private readonly string mail;
 		private readonly string puid;
 		internal XmlDocument datos = new XmlDocument();
-		private readonly XmlNode objetos;
-		private readonly XmlElement xmlelem;
-		private XmlElement xmlelem2;
+		private readonly XmlNode declaracion;
+		private readonly XmlElement objetos;
+		private XmlElement elemento;
 		private XmlAttribute atributo;
 
 		public DataToXML(string correo, string passportid)
@@ -59,18 +59,18 @@ namespace MessengerContentRecovery
 				puid = passportid;
 				// The declaration is added before the root, so the root is always child 1 of the
 				// document. The append in Decrypt relies on that index.
-				objetos = datos.CreateNode(XmlNodeType.XmlDeclaration, "", "");
+				declaracion = datos.CreateNode(XmlNodeType.XmlDeclaration, "", "");
+				datos.AppendChild(declaracion);
+				objetos = datos.CreateElement("", "Objetos", "");
 				datos.AppendChild(objetos);
-				xmlelem = datos.CreateElement("", "Objetos", "");
-				datos.AppendChild(xmlelem);
 
 				int id = 1;
 				if (Directory.Exists(string.Format(@"{0}\Microsoft\Messenger\{1}\ObjectStore\", Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), mail)))
 				{
-					int minimo = 0;
-					string directorios = string.Format(@"{0}\Microsoft\Messenger\{1}\ObjectStore\", Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), mail);
+					bool puidIncorrecto = false;
+					string objectStore = string.Format(@"{0}\Microsoft\Messenger\{1}\ObjectStore\", Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), mail);
 
-					foreach (string directorio in Directory.GetDirectories(directorios))
+					foreach (string directorio in Directory.GetDirectories(objectStore))
 					{
 						foreach (string archivo in Directory.GetFiles(directorio, "*.id2"))
 						{
@@ -88,7 +88,7 @@ namespace MessengerContentRecovery
 							{
 								// Any decryption failure is taken as a wrong PUID. This flag also
 								// ends the outer folder loop, so no further items are read.
-								minimo = 1;
+								puidIncorrecto = true;
 								archivoId2.Close();
 								MessageBox.Show("PUID Incorrecto Obtener PUID / Get PUID");
 								break;
@@ -100,7 +100,7 @@ namespace MessengerContentRecovery
 							id++;
 						}
 
-						if (minimo == 1)
+						if (puidIncorrecto)
 							break;
 					}
 				}
@@ -178,74 +178,74 @@ namespace MessengerContentRecovery
 			// Backgrounds, UserTile and any type not handled below take the common attributes.
 			if (tObj != "CustomEmoticons" && tObj != "DeluxeDisplayPictures" && tObj != "DynamicBackgrounds" && tObj != "Winks3")
 			{
-				xmlelem2 = datos.CreateElement("", tObj, "");
+				elemento = datos.CreateElement("", tObj, "");
 
 				atributo = datos.CreateAttribute("id");
 				atributo.Value = id.ToString();
-				xmlelem2.SetAttributeNode(atributo);
+				elemento.SetAttributeNode(atributo);
 
 				atributo = datos.CreateAttribute("nombre");
 				atributo.Value = textoAMostrar;
-				xmlelem2.SetAttributeNode(atributo);
+				elemento.SetAttributeNode(atributo);
 
 				atributo = datos.CreateAttribute("file");
 				atributo.Value = fichero;
-				xmlelem2.SetAttributeNode(atributo);
+				elemento.SetAttributeNode(atributo);
 			}
 
 			if (tObj == "CustomEmoticons")
 			{
 				// The emoticon key is everything after the first "Key", with all spaces removed.
-				string var2 = data.Substring(data.IndexOf("Key") + 3);
-				var2 = var2.Replace(" ", "");
+				string clave = data.Substring(data.IndexOf("Key") + 3);
+				clave = clave.Replace(" ", "");
 
-				xmlelem2 = datos.CreateElement("", tObj, "");
+				elemento = datos.CreateElement("", tObj, "");
 
 				atributo = datos.CreateAttribute("id");
 				atributo.Value = id.ToString();
-				xmlelem2.SetAttributeNode(atributo);
+				elemento.SetAttributeNode(atributo);
 
 				atributo = datos.CreateAttribute("key");
-				atributo.Value = var2;
-				xmlelem2.SetAttributeNode(atributo);
+				atributo.Value = clave;
+				elemento.SetAttributeNode(atributo);
 
 				atributo = datos.CreateAttribute("nombre");
 				atributo.Value = textoAMostrar;
-				xmlelem2.SetAttributeNode(atributo);
+				elemento.SetAttributeNode(atributo);
 
 				atributo = datos.CreateAttribute("file");
 				atributo.Value = fichero;
-				xmlelem2.SetAttributeNode(atributo);
+				elemento.SetAttributeNode(atributo);
 			}
 
 			if (tObj == "DeluxeDisplayPictures" || tObj == "DynamicBackgrounds" || tObj == "Winks3")
 			{
 				// The +7 skips the six characters of stamp= plus the opening quote. The value ends
 				// at the next quote.
-				string var2 = data.Substring(data.IndexOf("stamp=") + 7);
-				string var3 = var2.Substring(0, var2.IndexOf("\""));
+				string desdeStamp = data.Substring(data.IndexOf("stamp=") + 7);
+				string stamp = desdeStamp.Substring(0, desdeStamp.IndexOf("\""));
 
-				xmlelem2 = datos.CreateElement("", tObj, "");
+				elemento = datos.CreateElement("", tObj, "");
 
 				atributo = datos.CreateAttribute("id");
 				atributo.Value = id.ToString();
-				xmlelem2.SetAttributeNode(atributo);
+				elemento.SetAttributeNode(atributo);
 
 				atributo = datos.CreateAttribute("nombre");
 				atributo.Value = textoAMostrar;
-				xmlelem2.SetAttributeNode(atributo);
+				elemento.SetAttributeNode(atributo);
 
 				atributo = datos.CreateAttribute("stamp");
-				atributo.Value = var3;
-				xmlelem2.SetAttributeNode(atributo);
+				atributo.Value = stamp;
+				elemento.SetAttributeNode(atributo);
 
 				atributo = datos.CreateAttribute("file");
 				atributo.Value = fichero;
-				xmlelem2.SetAttributeNode(atributo);
+				elemento.SetAttributeNode(atributo);
 			}
 
 			// Index 1 is the "Objetos" root, because index 0 is the declaration.
-			datos.ChildNodes.Item(1).AppendChild(xmlelem2);
+			datos.ChildNodes.Item(1).AppendChild(elemento);
 
 			try
 			{
