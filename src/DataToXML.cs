@@ -57,8 +57,6 @@ namespace MessengerContentRecovery
 			{
 				mail = correo;
 				puid = passportid;
-				// The declaration is added before the root, so the root is always child 1 of the
-				// document. The append in Decrypt relies on that index.
 				declaracion = datos.CreateNode(XmlNodeType.XmlDeclaration, "", "");
 				datos.AppendChild(declaracion);
 				objetos = datos.CreateElement("", "Objetos", "");
@@ -169,7 +167,7 @@ namespace MessengerContentRecovery
 			// Only the first encryptedDataLen bytes are plaintext. The rest of the buffer is
 			// padding left from the ciphertext.
 			string data = Encoding.Unicode.GetString(encryptedData, 0, (int)encryptedDataLen);
-			data = data.Replace(asd, " ");
+			data = data.Replace("\t", " ");
 			// The name runs from after the first space to two characters before the first '<'. For
 			// example, "X Smile <" gives start 2 and length 8-1-2=5, which is "Smile". If there is
 			// no '<', or it comes before the space, the length is negative and Substring throws.
