@@ -126,7 +126,7 @@ namespace MessengerContentRecovery
 			IntPtr hProv, hHash, hKey;
 			byte[] encryptedData = new byte[(int)source.Length];
 			uint encryptedDataLen = (uint)encryptedData.Length;
-			source.Read(encryptedData, 0, (int)encryptedDataLen);
+			source.Read(encryptedData, 0, encryptedData.Length);
 
 			if (!CryptAcquireContext(out hProv, null, null, PROV_RSA_AES, 0))
 				return false;
@@ -163,7 +163,6 @@ namespace MessengerContentRecovery
 				return false;
 			}
 
-			string asd = Convert.ToString(Convert.ToChar(9));
 			// Only the first encryptedDataLen bytes are plaintext. The rest of the buffer is
 			// padding left from the ciphertext.
 			string data = Encoding.Unicode.GetString(encryptedData, 0, (int)encryptedDataLen);
@@ -242,8 +241,7 @@ namespace MessengerContentRecovery
 				elemento.SetAttributeNode(atributo);
 			}
 
-			// Index 1 is the "Objetos" root, because index 0 is the declaration.
-			datos.ChildNodes.Item(1).AppendChild(elemento);
+			objetos.AppendChild(elemento);
 
 			try
 			{
